@@ -105,7 +105,7 @@ public static class Installer
     public static bool DesktopLinkExists => File.Exists(DesktopLink);
 
     /// <summary>Is a running DeskHub based in this installation (or a previous one) to be closed first?</summary>
-    public static bool IsRunning(string dir) => AppProcesses(dir, InstalledDir).Any();
+    public static bool IsRunning(string dir) => AnyAppProcess(dir, InstalledDir);
 
     public static string LicenseText
     {
@@ -513,7 +513,16 @@ public static class Installer
             // Processes whose path cannot be read are never selected, so never killed.
             try { file = p.MainModule?.FileName; } catch { /* access denied / gone */ }
             if (file != null && roots.Any(r => IsUnder(file, r))) yield return p;
+            else p.Dispose();
         }
+    }
+
+    /// <summary>Is a DeskHub running from one of the given folders? The processes found are released again.</summary>
+    private static bool AnyAppProcess(params string?[] dirs)
+    {
+        var found = AppProcesses(dirs).ToList();
+        found.ForEach(p => p.Dispose());
+        return found.Count > 0;
     }
 
     /// <summary>
@@ -524,13 +533,14 @@ public static class Installer
     {
         var until = System.DateTime.Now.AddMilliseconds(waitMs);
         // With waitMs 0 there is no polling, only the forced close below.
-        while (waitMs > 0 && System.DateTime.Now < until && AppProcesses(dirs).Any())
+        while (waitMs > 0 && System.DateTime.Now < until && AnyAppProcess(dirs))
             System.Threading.Thread.Sleep(300);
         // Snapshot first: the enumeration is lazy and would rescan while processes exit.
         foreach (var p in AppProcesses(dirs).ToList())
         {
             try { p.Kill(); p.WaitForExit(10000); }
             catch { /* gone by itself, access denied */ }
+            p.Dispose();
         }
     }
 
