@@ -339,8 +339,8 @@ namespace DeskHubSetup
             NextButton.Content = page switch
             {
                 2 => HasImport ? "Weiter" : "Installieren",
-                3 => "Installieren",
-                4 => "Fertigstellen",
+                PageNumImport => "Installieren",
+                PageNumProgress => "Fertigstellen",
                 _ => "Weiter",
             };
             // The license page stays blocked until the box is checked. AcceptLicense_Click keeps
@@ -425,16 +425,16 @@ namespace DeskHubSetup
                         // Without import finds, the Options page starts the install directly and
                         // the import page is never shown.
                         if (HasImport)
-                            ShowPage(3);
+                            ShowPage(PageNumImport);
                         else
                             await RunInstall(path, DesktopLinkBox.IsChecked == true, false);
 
                         break;
                     }
-                case 3:
+                case PageNumImport:
                     await RunInstall(DirBox.Text.Trim(), DesktopLinkBox.IsChecked == true, false);
                     break;
-                case 4:
+                case PageNumProgress:
                     if (LaunchBox.IsChecked == true)
                     {
                         _busy = true;
@@ -527,7 +527,7 @@ namespace DeskHubSetup
             _busy = true;
             // In update mode the steps are hidden and the progress page is already shown by the
             // constructor, so no page switch is made.
-            if (!update) ShowPage(4);
+            if (!update) ShowPage(PageNumProgress);
             SetButtons(false);
             var progress = new Progress<(double Value, string Text)>(p => SetProgress(p.Value, p.Text));
             try
@@ -536,7 +536,7 @@ namespace DeskHubSetup
                 await Task.Run(() => Installer.Install(dir, desktop, progress, update));
                 // The exe path is set only after Install returns without an exception. The failure
                 // path resets it to null, so StartApp does nothing.
-                _installedExe = System.IO.Path.Combine(dir, "DeskHub.exe");
+                _installedExe = System.IO.Path.Combine(dir, Installer.ExeName);
                 _done = true;
 
                 if (update)
@@ -565,9 +565,9 @@ namespace DeskHubSetup
                     ProgressText.Text += " Beim ersten Start bietet DeskHub dir die Instanzen aus " +
                         string.Join(" und ", taken.Select(f => f.Name)) + " zum Übernehmen an.";
                 DonePanel.Visibility = Visibility.Visible;
-                // ShowPage(4) is called again after _done is set, so the step list redraws with
-                // every step ticked and the button reads "Fertigstellen".
-                ShowPage(4);
+                // ShowPage(PageNumProgress) is called again after _done is set, so the step list
+                // redraws with every step ticked and the button reads "Fertigstellen".
+                ShowPage(PageNumProgress);
             }
             catch (Exception ex)
             {
