@@ -259,10 +259,10 @@ public static class Installer
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             // Snapshot so a retried attempt rewinds the progress instead of counting the bytes
             // twice.
-            var base0 = done;
+            var doneBefore = done;
             Retry(target, () =>
             {
-                done = base0;                     // an aborted attempt leaves a half file behind – start anew
+                done = doneBefore;                // an aborted attempt leaves a half file behind – start anew
                 MoveAside(target);
                 using var input = entry.Open();
                 using var output = File.Create(target);
@@ -288,11 +288,10 @@ public static class Installer
     {
         // Copies the first StubLength bytes of this executable; a shorter file simply ends the
         // copy early.
-        var stub = Payload.StubLength;
         using var input = File.OpenRead(SelfPath);
         using var output = File.Create(path);
         var buffer = new byte[81920];
-        var left = stub;
+        var left = Payload.StubLength;
         while (left > 0)
         {
             var read = input.Read(buffer, 0, (int)System.Math.Min(buffer.Length, left));
